@@ -281,7 +281,7 @@ namespace Processor
                         var parentSectionName = "Evernote Notebook Dupes";
                         ApiBaseResponse apiBaseResponse2 = await OneNoteApi.PostModificationPage(originalParentNotebookName,
                             xEle2, title2, nbStats, resourceDict, errorList,
-                            authHelper, parentNotebookId, parentSectionName, cancellationTokenSource);
+                            authHelper, parentNotebookId, parentSectionName, cancellationTokenSource.Token);
 
 
                         if (!apiBaseResponse2.IsSuccess)
@@ -304,7 +304,7 @@ namespace Processor
             string notebookNameUse = GetNotebookNameFromTags(xEle, originalParentNotebookName);
             ApiBaseResponse apiBaseResponse = await OneNoteApi.PostModificationPage(notebookNameUse,
                 xEle, title, nbStats, resourceDict, errorList,
-                authHelper, parentNotebookId, string.Empty, cancellationTokenSource);
+                authHelper, parentNotebookId, string.Empty, cancellationTokenSource.Token);
             if (!apiBaseResponse.IsSuccess)
             {
                 success = false;

@@ -1,0 +1,7 @@
+namespace OneNoteLibrary
+{
+    public class ErrorDetails
+    {
+        public int Code { get; set; }
+    }
+}
