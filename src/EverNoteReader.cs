@@ -25,6 +25,9 @@ namespace Processor
 
         private volatile int _pageCreateAttempted;
 
+        // The following note read for the same-title check; the next call handles it.
+        private XDocument _followingNote;
+
         public EverNoteReader()
         {
             _lock = new object();
@@ -126,6 +129,7 @@ namespace Processor
             AuthHelper authHelper, ILogUtilities logger, List<ErrorInfo> errorList, CancellationTokenSource cancellationTokenSource)
         {
             PageCreateAttempted = 0;
+            _followingNote = null;
             var nbStats = new NotebookStats();
             try
             {
@@ -143,15 +147,14 @@ namespace Processor
                         bool currentSuccess = await ConvertSingleNoteAndSaveToOneNoteViaTags(
                             parentNotebookId, originalParentNotebookName, reader, authHelper,
                             logger, nbStats, errorList, cancellationTokenSource);
-                        // This is computed before the current note's success is counted, so it
-                        // trails by one note. errorList is not cleared and also collects code 102
-                        // notices, and each entry lowers the figure: 5 covered with 2 entries
-                        // gives 3.
-                        PageCreatesSucceeded = nbStats.TotalNumberNotesCovered - errorList.Count;
                         if (currentSuccess)
                         {
                             nbStats.TotalNumberNotesCovered++;
                         }
+                        // This is computed after the current note's success is counted. errorList
+                        // is not cleared and also collects code 102 notices, and each entry lowers
+                        // the figure: 5 covered with 2 entries gives 3.
+                        PageCreatesSucceeded = nbStats.TotalNumberNotesCovered - errorList.Count;
                     }
                 }
             }
@@ -181,6 +184,7 @@ namespace Processor
             List<ErrorInfo> errorList, CancellationTokenSource cancellationTokenSource)
         {
             PageCreateAttempted = 0;
+            _followingNote = null;
             var nbStats = new NotebookStats();
             bool currentNoteConvertedSuccessfully = false;
             try
@@ -222,7 +226,7 @@ namespace Processor
             }
         }
 
-        private static async Task<bool> ConvertSingleNoteAndSaveToOneNoteViaTags(string parentNotebookId,
+        private async Task<bool> ConvertSingleNoteAndSaveToOneNoteViaTags(string parentNotebookId,
             string originalParentNotebookName, XmlReader reader, AuthHelper authHelper,
             ILogUtilities logger, NotebookStats nbStats, List<ErrorInfo> errorList, CancellationTokenSource cancellationTokenSource)
         {
@@ -231,7 +235,8 @@ namespace Processor
             XElement xEle;
             try
             {
-                doc = XDocument.Load(reader);
+                doc = _followingNote ?? XDocument.Load(reader.ReadSubtree());
+                _followingNote = null;
                 xEle = doc.Descendants("note").FirstOrDefault();
             }
             catch (XmlException ex)
@@ -264,6 +269,7 @@ namespace Processor
                 try
                 {
                     subDoc = XDocument.Load(readerAsync);
+                    _followingNote = subDoc;
                 }
                 catch (XmlException ex)
                 {
@@ -295,12 +301,6 @@ namespace Processor
                 }
             }
 
-            using var xmlReaderAsync = reader.ReadSubtree();
-            xEle = XElement.Load(xmlReaderAsync);
-            if (xEle == null)
-            {
-                return false;
-            }
             string notebookNameUse = GetNotebookNameFromTags(xEle, originalParentNotebookName);
             ApiBaseResponse apiBaseResponse = await OneNoteApi.PostModificationPage(notebookNameUse,
                 xEle, title, nbStats, resourceDict, errorList,
@@ -309,16 +309,13 @@ namespace Processor
             {
                 success = false;
                 OneNoteLibrary.ErrorHelper.ProcessServerResponseNotebookBook(apiBaseResponse.Message, errorList,
-                    originalParentNotebookName, logger, "Exception Happened During 2nd BuildOnml(). " + apiBaseResponse.Message);
+                    originalParentNotebookName, logger, "Exception Happened During 2nd BuildOnml(). " + apiBaseResponse.Message, title);
             }
 
-
-            //jump to the next note
-            reader.ReadToNextSibling("note");
             return success;
         }
 
-        private static async Task<bool> ConvertSingleNoteAndSaveToOneNote(string parentNotebookId,
+        private async Task<bool> ConvertSingleNoteAndSaveToOneNote(string parentNotebookId,
             string originalParentNotebookName, string parentSectionName, XmlReader reader, AuthHelper authHelper,  
             ILogUtilities logger, NotebookStats nbStats, List<ErrorInfo> errorList, CancellationToken cancellationToken)
         {
@@ -327,7 +324,8 @@ namespace Processor
             XElement xEle;
             try
             {
-                doc = XDocument.Load(reader);
+                doc = _followingNote ?? XDocument.Load(reader.ReadSubtree());
+                _followingNote = null;
                 xEle = doc.Descendants("note").FirstOrDefault();
             }
             catch (XmlException ex)
@@ -359,6 +357,7 @@ namespace Processor
                 try
                 {
                     subDoc = XDocument.Load(readerAsync);
+                    _followingNote = subDoc;
                 }
                 catch (XmlException ex)
                 {
@@ -390,12 +389,6 @@ namespace Processor
                 }
             }
 
-            using var xmlReaderAsync = reader.ReadSubtree();
-            xEle = XElement.Load(xmlReaderAsync);
-            if (xEle == null)
-            {
-                return false;
-            }
             var notebookNameUse = GetNotebookNameFromTags(xEle, originalParentNotebookName);
             ApiBaseResponse apiBaseResponse = await OneNoteApi.PostModificationPage(notebookNameUse,
                 xEle, title, nbStats, resourceDict, errorList,
@@ -404,12 +397,9 @@ namespace Processor
             {
                 success = false;
                 OneNoteLibrary.ErrorHelper.ProcessServerResponseNotebookBook(apiBaseResponse.Message, errorList, 
-                    originalParentNotebookName, logger, "Exception Happened During 2nd BuildOnml(). " + apiBaseResponse.Message);
+                    originalParentNotebookName, logger, "Exception Happened During 2nd BuildOnml(). " + apiBaseResponse.Message, title);
             }
 
-
-            //jump to the next note
-            reader.ReadToNextSibling("note");
             return success;
         }
 
