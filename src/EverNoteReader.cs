@@ -710,8 +710,8 @@ namespace Processor
                         using (TextReader reader = new StringReader(enTodoXml))
                         {
                             var innerReader = XmlReader.Create(reader, XmlReaderSettings);
-                            XDocument doc = new XDocument(innerReader);
-                            var ele = doc.Root.Element("en-todo");
+                            XDocument doc = XDocument.Load(innerReader);
+                            var ele = doc.Element("en-todo");
                             if (ele != null)
                             {
                                 var donetodo = ele.Attribute("checked").Value;

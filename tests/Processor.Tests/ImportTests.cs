@@ -61,6 +61,23 @@ namespace Processor.Tests
         }
 
         [Fact]
+        public async Task PageHtmlFollowsTheEnmlRules()
+        {
+            await ImportSampleAsync("enml", "token", false);
+
+            var pages = Directory.GetFiles(Path.Combine(_service.Folder, "enml", "Travel"), "*.html")
+                .Select(File.ReadAllText).ToList();
+            string Page(string title) => pages.First(page => page.Contains($"<title>{title}</title>"));
+            Assert.Contains("<div><p data-tag=\"to-do:completed\">Passport</p></div><div><p data-tag=\"to-do\">Sunscreen</p></div>" +
+                "<div><br />Pack light.</div>", Page("Packing list"));
+            Assert.Contains($"<img src=\"name:{ImageHash}\" />", Page("Beach photo"));
+            Assert.Contains($"<object data=\"name:{PdfHash}\" data-attachment=\"itinerary.pdf\" />" +
+                $"<img data-render-src=\"name:{PdfHash}\" />", Page("Itinerary"));
+            Assert.Contains("<p><b>This portion contained encrypted text", Page("Secrets"));
+            Assert.DoesNotContain("en-crypt", Page("Secrets"));
+        }
+
+        [Fact]
         public async Task RefusedPostsAreRecordedWithTheirTitles()
         {
             await ImportSampleAsync("refused", string.Empty, false);
