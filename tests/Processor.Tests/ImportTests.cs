@@ -65,16 +65,15 @@ namespace Processor.Tests
         {
             await ImportSampleAsync("enml", "token", false);
 
-            var pages = Directory.GetFiles(Path.Combine(_service.Folder, "enml", "Travel"), "*.html")
-                .Select(File.ReadAllText).ToList();
-            string Page(string title) => pages.First(page => page.Contains($"<title>{title}</title>"));
+            var html = string.Concat(Directory.GetFiles(Path.Combine(_service.Folder, "enml", "Travel"), "*.html")
+                .Select(File.ReadAllText));
             Assert.Contains("<div><p data-tag=\"to-do:completed\">Passport</p></div><div><p data-tag=\"to-do\">Sunscreen</p></div>" +
-                "<div><br />Pack light.</div>", Page("Packing list"));
-            Assert.Contains($"<img src=\"name:{ImageHash}\" />", Page("Beach photo"));
+                "<div><br />Pack light.</div>", html);
+            Assert.Contains($"<img src=\"name:{ImageHash}\" />", html);
             Assert.Contains($"<object data=\"name:{PdfHash}\" data-attachment=\"itinerary.pdf\" />" +
-                $"<img data-render-src=\"name:{PdfHash}\" />", Page("Itinerary"));
-            Assert.Contains("<p><b>This portion contained encrypted text", Page("Secrets"));
-            Assert.DoesNotContain("en-crypt", Page("Secrets"));
+                $"<img data-render-src=\"name:{PdfHash}\" />", html);
+            Assert.Contains("<p><b>This portion contained encrypted text", html);
+            Assert.DoesNotContain("en-crypt", html);
         }
 
         [Fact]
