@@ -75,13 +75,14 @@ namespace OneNoteService
 
             var route = request.Url.AbsolutePath.Substring(_basePath.Length).Split('/')
                 .Select(Uri.UnescapeDataString).ToArray();
-            if (route.Length == 3 && route[0] == "notebooks" && route[2] == "sections" && request.HttpMethod == "GET")
+            var notebookSections = route.Length == 3 && route[0] == "notebooks" && route[2] == "sections";
+            if (notebookSections && request.HttpMethod == "GET")
             {
                 var sections = _sections.Where(section => section.Value.NotebookId == route[1])
                     .Select(section => new {id = section.Key, displayName = section.Value.DisplayName});
                 Respond(response, 200, new {value = sections});
             }
-            else if (route.Length == 3 && route[0] == "notebooks" && route[2] == "sections" && request.HttpMethod == "POST")
+            else if (notebookSections && request.HttpMethod == "POST")
             {
                 using var body = await JsonDocument.ParseAsync(request.InputStream);
                 var displayName = body.RootElement.GetProperty("displayName").GetString();
