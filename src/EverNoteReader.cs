@@ -86,7 +86,7 @@ namespace Processor
             try
             {
                 var enexFile = await GenericHelper.GetFileAsync(path, enexFileName);
-                using (var stream = await enexFile.OpenAsync(PCLExt.FileStorage.FileAccess.ReadAndWrite))
+                using (var stream = await enexFile.OpenAsync(PCLExt.FileStorage.FileAccess.Read))
                 {
                     using XmlReader reader = XmlReader.Create(stream, XmlReaderSettings);
                     try
