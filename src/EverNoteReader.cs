@@ -264,11 +264,11 @@ namespace Processor
             // either page makes the call return false, so the note is not counted as covered.
             if (reader.ReadToNextSibling("note"))
             {
-                XmlReader readerAsync = reader.ReadSubtree();
+                XmlReader subtreeReader = reader.ReadSubtree();
                 XDocument subDoc;
                 try
                 {
-                    subDoc = XDocument.Load(readerAsync);
+                    subDoc = XDocument.Load(subtreeReader);
                     _followingNote = subDoc;
                 }
                 catch (XmlException ex)
@@ -352,11 +352,11 @@ namespace Processor
             // own tags and with this note's resource dictionary.
             if (reader.ReadToNextSibling("note"))
             {
-                XmlReader readerAsync = reader.ReadSubtree();
+                XmlReader subtreeReader = reader.ReadSubtree();
                 XDocument subDoc;
                 try
                 {
-                    subDoc = XDocument.Load(readerAsync);
+                    subDoc = XDocument.Load(subtreeReader);
                     _followingNote = subDoc;
                 }
                 catch (XmlException ex)
