@@ -468,9 +468,9 @@ namespace Processor
         private static IDictionary<string, EnResource> ParseResources(XElement xElement, 
             List<ErrorInfo> errorList, string originalNotebookName, string title)
         {
-            var rescourceElements = xElement.Descendants("resource");
+            var resourceElements = xElement.Descendants("resource");
             IDictionary<string, EnResource> results = new Dictionary<string, EnResource>();
-            foreach (var element in rescourceElements)
+            foreach (var element in resourceElements)
             {
                 var dataElement = element.Descendants("data").FirstOrDefault();
                 if (dataElement == null)
@@ -761,8 +761,8 @@ namespace Processor
             foreach (Match m in matchResultsList)
             {
                 var groups = m.Groups;
-                var brTagDats = groups[0].Value;
-                enContent = enContent.Replace(brTagDats, "<div><br />");
+                var brTagData = groups[0].Value;
+                enContent = enContent.Replace(brTagData, "<div><br />");
             }
             return enContent;
         }
