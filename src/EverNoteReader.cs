@@ -612,10 +612,10 @@ namespace Processor
         /// Each match is parsed as XML. A tag without hash or type, or one that does not parse,
         /// throws inside the loop and is left unchanged by the empty catch.
         /// </summary>
-        private static string ReplaceEnMediaTags(string startEnMedImgTag, string noteBody, IDictionary<string, EnResource> resourceDict)
+        private static string ReplaceEnMediaTags(string regexTag, string noteBody, IDictionary<string, EnResource> resourceDict)
         {
-            var matchEnMedImg = new Regex(startEnMedImgTag, RegexOptions.IgnoreCase | RegexOptions.Singleline);
-            var matchResultsList = matchEnMedImg.Matches(noteBody);
+            var matchEnMedia = new Regex(regexTag, RegexOptions.IgnoreCase | RegexOptions.Singleline);
+            var matchResultsList = matchEnMedia.Matches(noteBody);
             foreach (Match m in matchResultsList)
             {
                 var groupsEnMediaXml = m.Groups;
@@ -693,18 +693,18 @@ namespace Processor
             return noteBody;
         }
 
-        private static string ReplaceEnTodoTags(string startEnTodoTag, string noteBody)
+        private static string ReplaceEnTodoTags(string regexTag, string noteBody)
         {
-            var matchEnTodo = new Regex(startEnTodoTag, RegexOptions.IgnoreCase | RegexOptions.Singleline);
+            var matchEnTodo = new Regex(regexTag, RegexOptions.IgnoreCase | RegexOptions.Singleline);
             var matchResultsList = matchEnTodo.Matches(noteBody);
             foreach (Match m in matchResultsList)
             {
-                var groupsEnMediaXml = m.Groups;
-                if (groupsEnMediaXml.Count >= 4)
+                var groups = m.Groups;
+                if (groups.Count >= 4)
                 {
-                    var enTodoWholeLine = groupsEnMediaXml[0].Value;
-                    var enTodoXml = groupsEnMediaXml[1].Value;
-                    var enTodoRestOfLine = groupsEnMediaXml[3].Value;
+                    var enTodoWholeLine = groups[0].Value;
+                    var enTodoXml = groups[1].Value;
+                    var enTodoRestOfLine = groups[3].Value;
                     try
                     {
                         using (TextReader reader = new StringReader(enTodoXml))
